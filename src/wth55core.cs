@@ -21,10 +21,10 @@ internal class Module
     /// <summary>
     /// The garbage collector does not track this memory.
     /// </summary>
-    [DllImport("msvcrt", EntryPoint = "malloc")]
+    [DllImport("msvcrt")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* @new(uint p0);
+    public static extern unsafe void* malloc(uint p0);
 
     /// <summary>
     /// The return counts whole items read, which may be fewer than p2 at end of file.
@@ -207,7 +207,7 @@ internal class WinForm : Form
         Module.fseek(file, 0, 2);
         uint size = (uint)Module.ftell(file);
         Module.fseek(file, 0, 0);
-        byte* data = (byte*)Module.@new(size);
+        byte* data = (byte*)Module.malloc(size);
         Module.fread(data, 1, size, file);
         Module.fclose(file);
         file = Module.fopen(name, (sbyte*)Marshal.StringToHGlobalAnsi("wb"));
