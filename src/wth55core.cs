@@ -184,7 +184,7 @@ internal class WinForm : Form
         if (TNfile != null)
         {
             TNimage = new Bitmap(TNfile, width, height);
-            TNimage.RotateFlip(rbconvertleft.Checked ? RotateFlipType.Rotate270FlipNone : rbconvertright.Checked ? RotateFlipType.Rotate90FlipNone : 0);
+            TNimage.RotateFlip(rbconvertleft.Checked ? RotateFlipType.Rotate270FlipNone : rbconvertright.Checked ? RotateFlipType.Rotate90FlipNone : RotateFlipType.RotateNoneFlipNone);
             thumbnailpicturebox.Image = TNimage;
         }
     }
